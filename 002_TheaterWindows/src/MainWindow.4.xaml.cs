@@ -29,7 +29,7 @@ public partial class MainWindow
 private async void GoCue(string source)
     {
         if (project.Cues.Count == 0 || busy) return;
-        var cue = project.Cues[CoerceIndex(checked((int)project.PlayheadCue))];
+        var cue = project.Cues[CoerceIndex(project.Cues.FindIndex(item => item.Id == project.PlayheadCueID))];
         ConfigureArenaFromSettings();
         var statusText = ArenaStateText;
         statusText.Text = await arena.TestConnectionAsync();

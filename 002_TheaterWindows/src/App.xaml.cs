@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Theater.Windows;
+
+public partial class App : Application
+{
+}

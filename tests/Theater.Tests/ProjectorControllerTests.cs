@@ -1,0 +1,89 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Theater.Windows.Licensing;
+using Theater.Windows.Models;
+using Theater.Windows.Services;
+using Xunit;
+
+namespace Theater.Tests;
+
+public sealed class ProjectorControllerTests
+{
+    // Never restored or activated, so it stays in demo without touching a device or storage.
+    private static readonly ProjectorAccessPolicy Demo = new(new LicenseAccess(null!, null!, new Dictionary<string, byte[]>()));
+
+    private static List<ProjectorConfiguration> Configured(int count, int port = 4352) =>
+        Enumerable.Range(1, count).Select(slot => new ProjectorConfiguration { Slot = slot, Host = "127.0.0.1", Port = port }).ToList();
+
+    [Fact]
+    public async Task DemoBlocksTheThirdConfiguredProjector()
+    {
+        var configurations = Configured(3);
+        using var controller = new ProjectorController(configurations, Demo, () => { });
+        var error = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
+        controller.ScheduleDelayed(Guid.NewGuid(), [new CueAction { Kind = CueActionKind.ProjectorShutter, Value = "Closed", ProjectorSlot = 3, ProjectorDelayTenths = 1 }],
+            (_, _) => { }, (_, ex) => error.TrySetResult(ex));
+
+        Assert.True(controller.CanUse(2));
+        Assert.False(controller.CanUse(3));
+        Assert.Equal("demoProjectorBlocked", Assert.IsType<DemoRestrictionException>(await error.Task.WaitAsync(TimeSpan.FromSeconds(5))).TextKey);
+        await Assert.ThrowsAsync<DemoRestrictionException>(() => controller.TestCandidateAsync(configurations, 3));
+    }
+
+    [Fact]
+    public async Task ImmediateCloseActionSendsAvMuteOn()
+    {
+        // A loopback PJLink projector without a password: greets each connection and answers one line.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var commands = new ConcurrentQueue<string>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                await stream.WriteAsync(Encoding.ASCII.GetBytes("PJLINK 0\r"));
+                var line = new StringBuilder();
+                var one = new byte[1];
+                while (await stream.ReadAsync(one) == 1 && one[0] != '\r') line.Append((char)one[0]);
+                commands.Enqueue(line.ToString());
+                await stream.WriteAsync(Encoding.ASCII.GetBytes(line.ToString().EndsWith('?') ? "%1AVMT=31\r" : "%1AVMT=OK\r"));
+            }
+        });
+        try
+        {
+            using var controller = new ProjectorController(Configured(1, ((IPEndPoint)listener.LocalEndpoint).Port), Demo, () => { });
+            var states = new ConcurrentQueue<(int, ProjectorSnapshot)>();
+            controller.StateChanged += (slot, snapshot) => states.Enqueue((slot, snapshot));
+
+            await controller.ExecuteImmediateAsync([new CueAction { Kind = CueActionKind.ProjectorShutter, Value = "closed", ProjectorSlot = 1 }]).WaitAsync(TimeSpan.FromSeconds(10));
+
+            Assert.Contains("%1AVMT 31", commands);
+            var (reported, state) = Assert.Single(states);
+            Assert.Equal((1, ProjectorShutterState.Closed), (reported, state.Shutter));
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
+    public void SaveConfigurationsCopiesIntoTheListBySlot()
+    {
+        var configurations = Configured(2);
+        var kept = configurations[1];
+        var saved = 0;
+        using var controller = new ProjectorController(configurations, Demo, () => saved++);
+        var edited = new ProjectorConfiguration { Slot = 2, Name = "Rig", Host = "stage-left.local", Port = 4353, Password = "pw" };
+
+        controller.SaveConfigurations([edited]);
+
+        Assert.Same(kept, controller.Get(2));
+        Assert.Equal(("Rig", "stage-left.local", 4353, "pw"), (kept.Name, kept.Host, kept.Port, kept.Password));
+        Assert.Equal(1, saved);
+    }
+}
