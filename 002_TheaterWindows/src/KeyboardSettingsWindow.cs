@@ -54,11 +54,7 @@ public sealed class KeyboardSettingsWindow : Window
         PreviewKeyDown += Window_PreviewKeyDown;
         PreviewKeyUp += Window_PreviewKeyUp;
         Deactivated += (_, _) => { recording = null; Refresh(T("keyboardRecorderHint")); };
-        Closing += (_, _) =>
-        {
-            try { LocalSettingsService.Save(settings); }
-            catch (Exception ex) { MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error); }
-        };
+        Closing += (_, _) => LocalSettingsService.Save(settings);
         Refresh(T("keyboardRecorderHint"));
     }
 

@@ -76,12 +76,20 @@ public static class LocalSettingsService
     }
 
     /// <summary>Writes beside the file and moves it over, so a crash mid-write cannot leave a
-    /// truncated settings file. Failures throw to the caller.</summary>
+    /// truncated settings file. Never throws: menus save on the fly, and a file that cannot be
+    /// written must not end the show, so the failure is logged.</summary>
     public static void Save(LocalSettings settings)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        var temporary = FilePath + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(settings, Options));
-        File.Move(temporary, FilePath, overwrite: true);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            var temporary = FilePath + ".tmp";
+            File.WriteAllText(temporary, JsonSerializer.Serialize(settings, Options));
+            File.Move(temporary, FilePath, overwrite: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            DiagnosticLog.Write("Settings could not be saved", ex);
+        }
     }
 }

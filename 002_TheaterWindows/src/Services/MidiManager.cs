@@ -51,7 +51,7 @@ public sealed class MidiManager : IDisposable
         lock (gate)
         {
             settings.MidiMappings.RemoveAll(item => item.Target == target);
-            Save();
+            LocalSettingsService.Save(settings);
         }
         StateChanged?.Invoke();
     }
@@ -153,7 +153,7 @@ public sealed class MidiManager : IDisposable
                 settings.MidiMappings.RemoveAll(item => item.Target == target || item.SameInput(mapping));
                 settings.MidiMappings.Add(mapping);
                 LearningTarget = null;
-                Save();
+                LocalSettingsService.Save(settings);
             }
             else if (message.IsPressed)
             {
@@ -164,12 +164,6 @@ public sealed class MidiManager : IDisposable
         foreach (var target in triggered) TargetTriggered?.Invoke(target);
     }
 
-    private void Save()
-    {
-        // Runs on the MIDI thread too, where an exception would end the program.
-        try { LocalSettingsService.Save(settings); }
-        catch (Exception ex) { DiagnosticLog.Write("MIDI mappings could not be saved", ex); }
-    }
 
     private static void Close(List<MidiIn> closing)
     {
