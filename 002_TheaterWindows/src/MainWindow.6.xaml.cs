@@ -33,7 +33,6 @@ public partial class MainWindow
         if (ViewerCountBox.Items.Count == 0)
             for (var count = 1; count <= 4; count++) ViewerCountBox.Items.Add(count);
         var paneCount = Math.Clamp(project?.ViewerCount ?? 1, 1, 4);
-        var monitors = project?.MonitorIDs ?? [];
         var displays = DisplayCaptureService.Displays();
         var displayMap = new Dictionary<int, DisplayInfo>();
         var external = new Dictionary<int, ViewerSourceReference>();
@@ -44,20 +43,20 @@ public partial class MainWindow
         for (var index = 0; index < paneCount; index++)
         {
             var model = new ViewerPaneViewModel { PlaybackPanel = new ClipPlaybackPanel(clipTransport) };
-            var monitor = index < monitors.Count ? monitors[index] : null;
-            if (!string.IsNullOrEmpty(monitor) || (monitor is null && project?.ExternalViewerSources?.ContainsKey(index) != true && index < displays.Count))
+            var source = project is null ? null : ViewerSettingsWindow.PaneSource(project, displays, index);
+            if (source?.Kind == "display")
             {
                 // A display that is not connected now keeps its pane, which reports it unavailable.
-                var display = monitor is null ? displays[index] : displays.FirstOrDefault(item => item.Id == monitor);
+                var display = displays.FirstOrDefault(item => item.Id == source.Identifier);
                 if (display is not null) displayMap[index] = display;
                 model.SourceKind = "display";
-                model.Title = $"Viewer {index + 1} · {display?.Label ?? monitor}";
+                model.Title = $"Viewer {index + 1} · {source.Name}";
                 model.Status = display is null ? "Display unavailable" : "Display capture starting…";
                 displayFrameRates[index] = new FrameRateCounter(1.25, 1.5, null);
             }
-            else if (project?.ExternalViewerSources?.GetValueOrDefault(index) is { Kind: "windowsDisplay" or "ndi" } source)
+            else if (source is { Kind: "windowsDisplay" or "ndi" })
             {
-                external[index] = source;
+                external[index] = source.Reference();
                 model.SourceKind = source.Kind;
                 model.Title = $"Viewer {index + 1} · {source.Name}";
                 model.Status = "Connecting…";

@@ -80,9 +80,13 @@ public sealed class ExternalVideoService : IDisposable
     public void RequestStop()
     {
         lock (gate)
-            foreach (var (_, receiver) in receivers.Values)
-                if (receiver is WindowsDisplayReceiver host) host.RequestStop();
-                else if (receiver is NdiReceiver ndi) ndi.RequestStop();
+            foreach (var (_, receiver) in receivers.Values) RequestStop(receiver);
+    }
+
+    private static void RequestStop(object receiver)
+    {
+        if (receiver is WindowsDisplayReceiver host) host.RequestStop();
+        else if (receiver is NdiReceiver ndi) ndi.RequestStop();
     }
 
     /// <summary>Waits at most a few seconds in all for the native receive threads.</summary>
@@ -131,9 +135,7 @@ public sealed class ExternalVideoService : IDisposable
     /// may be stuck in a native call.</summary>
     private void Stop(List<object> stopping, TimeSpan budget)
     {
-        foreach (var receiver in stopping)
-            if (receiver is NdiReceiver ndi) ndi.RequestStop();
-            else if (receiver is WindowsDisplayReceiver host) host.RequestStop();
+        foreach (var receiver in stopping) RequestStop(receiver);
         var elapsed = Stopwatch.StartNew();
         foreach (var receiver in stopping)
         {

@@ -164,7 +164,6 @@ public sealed class MidiManager : IDisposable
         foreach (var target in triggered) TargetTriggered?.Invoke(target);
     }
 
-
     private static void Close(List<MidiIn> closing)
     {
         foreach (var input in closing)
