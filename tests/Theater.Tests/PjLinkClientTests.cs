@@ -13,7 +13,7 @@ public sealed class PjLinkClientTests
 {
     /// <summary>A loopback projector: greets each connection, records the command line and
     /// answers it (a null greeting stays silent).</summary>
-    private sealed class Projector : IDisposable
+    internal sealed class Projector : IDisposable
     {
         private readonly TcpListener listener = new(IPAddress.Loopback, 0);
         public readonly ConcurrentQueue<string> Commands = new();

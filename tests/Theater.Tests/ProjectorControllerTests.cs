@@ -1,7 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Theater.Windows.Licensing;
 using Theater.Windows.Models;
 using Theater.Windows.Services;
@@ -35,40 +32,16 @@ public sealed class ProjectorControllerTests
     [Fact]
     public async Task ImmediateCloseActionSendsAvMuteOn()
     {
-        // A loopback PJLink projector without a password: greets each connection and answers one line.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var commands = new ConcurrentQueue<string>();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                using var client = await listener.AcceptTcpClientAsync();
-                var stream = client.GetStream();
-                await stream.WriteAsync(Encoding.ASCII.GetBytes("PJLINK 0\r"));
-                var line = new StringBuilder();
-                var one = new byte[1];
-                while (await stream.ReadAsync(one) == 1 && one[0] != '\r') line.Append((char)one[0]);
-                commands.Enqueue(line.ToString());
-                await stream.WriteAsync(Encoding.ASCII.GetBytes(line.ToString().EndsWith('?') ? "%1AVMT=31\r" : "%1AVMT=OK\r"));
-            }
-        });
-        try
-        {
-            using var controller = new ProjectorController(Configured(1, ((IPEndPoint)listener.LocalEndpoint).Port), Demo, () => { });
-            var states = new ConcurrentQueue<(int, ProjectorSnapshot)>();
-            controller.StateChanged += (slot, snapshot) => states.Enqueue((slot, snapshot));
+        using var projector = new PjLinkClientTests.Projector("PJLINK 0", line => line.EndsWith('?') ? "%1AVMT=31" : "%1AVMT=OK");
+        using var controller = new ProjectorController(Configured(1, projector.Configuration().Port), Demo, () => { });
+        var states = new ConcurrentQueue<(int, ProjectorSnapshot)>();
+        controller.StateChanged += (slot, snapshot) => states.Enqueue((slot, snapshot));
 
-            await controller.ExecuteImmediateAsync([new CueAction { Kind = CueActionKind.ProjectorShutter, Value = "closed", ProjectorSlot = 1 }]).WaitAsync(TimeSpan.FromSeconds(10));
+        await controller.ExecuteImmediateAsync([new CueAction { Kind = CueActionKind.ProjectorShutter, Value = "closed", ProjectorSlot = 1 }]).WaitAsync(TimeSpan.FromSeconds(10));
 
-            Assert.Contains("%1AVMT 31", commands);
-            var (reported, state) = Assert.Single(states);
-            Assert.Equal((1, ProjectorShutterState.Closed), (reported, state.Shutter));
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        Assert.Contains("%1AVMT 31", projector.Commands);
+        var (reported, state) = Assert.Single(states);
+        Assert.Equal((1, ProjectorShutterState.Closed), (reported, state.Shutter));
     }
 
     [Fact]
