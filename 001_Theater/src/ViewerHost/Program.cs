@@ -1,7 +1,12 @@
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using Theater.ViewerHost;
 using Theater.ViewerTransport;
 
+// Per-monitor DPI aware before any display is listed: otherwise a scaled display reports scaled-down
+// bounds while its device context copies physical pixels, and only its top-left part is served.
+// The host opens no WPF window, so nothing else declares it. -4 is PER_MONITOR_AWARE_V2.
+SetProcessDpiAwarenessContext(-4);
 // Listens on every interface: the desk that shows these displays runs on another PC of the show network.
 await using var server = new ViewerServer(new DesktopDisplayFrames(), Console.WriteLine, ViewerProtocol.Port);
 var stopping = new TaskCompletionSource();
@@ -26,3 +31,6 @@ Console.WriteLine($"{ViewerProtocol.Name} {ViewerProtocol.Version} on {Environme
 await Task.WhenAny(stopping.Task, server.Completion);
 Console.WriteLine("Stopping.");
 return server.Completion.IsFaulted ? 1 : 0;
+
+[DllImport("user32.dll")]
+static extern bool SetProcessDpiAwarenessContext(nint context);

@@ -1,3 +1,5 @@
+using System.Windows.Media.Imaging;
+
 namespace Theater.Windows.Services;
 
 /// <summary>
@@ -8,8 +10,13 @@ public sealed class DesktopCaptureService : IDisposable
     private readonly object gate = new();
     private readonly HashSet<int> busy = [];
     private readonly Dictionary<int, (string AreaKey, ViewerFrame Frame)> lastFrames = [];
+    private readonly Dictionary<int, long> sequences = [];
+    private readonly HashSet<int> unavailable = [];
+    private IReadOnlyDictionary<int, DisplayInfo>? layout;
     private bool disposed;
 
+    /// <summary>Every display pane shows this one status, so it speaks of them all: how many
+    /// failed their last capture.</summary>
     public string LastStatus { get; private set; } = "Display capture idle";
 
     /// <summary>
@@ -21,36 +28,40 @@ public sealed class DesktopCaptureService : IDisposable
         lock (gate)
         {
             if (disposed) return null;
+            // The panes get a new display map whenever they are rebuilt, so the old panes' failures go.
+            if (!ReferenceEquals(layout, displays)) { layout = displays; unavailable.Clear(); }
             // A frame of another source must never stand in for this one.
             if (lastFrames.TryGetValue(slot, out var kept) && kept.AreaKey != areaKey) lastFrames.Remove(slot);
             if (!busy.Add(slot)) return lastFrames.TryGetValue(slot, out kept) ? kept.Frame : null;
         }
         try
         {
-            if (!displays.TryGetValue(slot, out var display))
-            {
-                LastStatus = "Display unavailable";
-                return null;
-            }
-            var image = await Task.Run(() => DisplayCaptureService.Capture(display));
-            if (image is null)
-            {
-                LastStatus = "Display unavailable";
-                return null;
-            }
-            var frame = ViewerFrame.FromBitmap(image);
-            lock (gate) if (!disposed) lastFrames[slot] = (areaKey, frame);
-            LastStatus = $"Display capture · {display.Label}";
-            return frame;
+            var image = displays.TryGetValue(slot, out var display) ? await Task.Run(() => DisplayCaptureService.Capture(display)) : null;
+            return Report(slot, areaKey, image);
         }
-        catch (Exception failure)
+        catch (Exception)
         {
-            LastStatus = failure.Message;
-            return null;
+            // A failed capture counts as an unavailable display: no one pane's reason is shown on all.
+            return Report(slot, areaKey, null);
         }
         finally
         {
             lock (gate) busy.Remove(slot);
+        }
+    }
+
+    private ViewerFrame? Report(int slot, string areaKey, BitmapSource? image)
+    {
+        lock (gate)
+        {
+            if (image is null) unavailable.Add(slot);
+            else unavailable.Remove(slot);
+            LastStatus = unavailable.Count == 0 ? "Display capture" : $"Display capture · {unavailable.Count} unavailable";
+            if (image is null) return null;
+            // Each slot numbers its own frames, so a pane's frame rate counts that pane alone.
+            var frame = ViewerFrame.FromBitmap(image, sequences[slot] = sequences.GetValueOrDefault(slot) + 1);
+            if (!disposed) lastFrames[slot] = (areaKey, frame);
+            return frame;
         }
     }
 

@@ -28,8 +28,10 @@ public sealed class ViewerFrame
     internal static ViewerFrame FromGpu(GpuViewerSurface surface) => new(surface, null, 0);
 
     /// <summary>The shared counter keeps sequences rising across every bitmap source, so a new
-    /// frame never repeats the sequence a pane last showed.</summary>
-    public static ViewerFrame FromBitmap(BitmapSource image) => new(null, image, Interlocked.Increment(ref bitmapSequence));
+    /// frame never repeats the sequence a pane last showed. A source whose sequence must count only
+    /// its own frames (display capture, for a pane's frame rate) passes it.</summary>
+    public static ViewerFrame FromBitmap(BitmapSource image, long? sequence = null) =>
+        new(null, image, sequence ?? Interlocked.Increment(ref bitmapSequence));
 }
 
 /// <summary>
