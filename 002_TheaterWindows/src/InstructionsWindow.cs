@@ -17,7 +17,7 @@ public sealed class InstructionsWindow : Window
         GO fires the cue at the playhead and moves the playhead to the next cue. JUMP fires the selected cue. BACK fires the cue before the one that is live. STOP ALL cancels every pending delayed action and countdown and disconnects all clips in Arena. A column fired in Arena itself also moves the playhead.
 
         CUES AND ACTIONS
-        Select a cue to edit its title and text and to add visual cue images. Under Actions add: transition time (seconds for a layer), send OSC ("/address arg …"), projector shutter (Open or Closed for a projector slot), countdown timer (mm:ss), skip cue, clip playback (play, pause, reverse) and clip transport (a position in seconds). Each action may wait a delay in tenths of a second; delayed actions count down in the cue rows.
+        Select a cue to edit its title and text and to add visual cue images. Under Actions add: transition time (seconds for a layer), send OSC ("/address arg …"), projector shutter (Open or Closed for a projector slot), countdown timer (mm:ss), skip cue, clip playback (play, pause, reverse) and clip transport (a position in seconds). Each action but the countdown timer and skip cue may wait a delay in seconds; delayed actions count down in the cue rows.
 
         PROJECTORS
         Settings → Projectors sets each slot's name, address, PJLink port and password; Test checks the connection. The buttons in the projector panel open or close the shutter (green open, red closed) and show the polled state.

@@ -97,6 +97,8 @@ public partial class MainWindow : Window
         settings.Language = language;
         LocalSettingsService.Save(settings);
         ApplyLanguage();
+        // ApplyLanguage leaves the licence menu header and status to RefreshLicense.
+        RefreshLicense();
     }
 
     private void Instructions_Click(object sender, RoutedEventArgs e)

@@ -41,7 +41,8 @@ private async void GoCue(string source)
         var arenaLayers = project?.Layers ?? new List<TheaterLayer>();
         // Media-server actions and immediate projector actions run at the same time, and both
         // finish before transport starts.
-        await Task.WhenAll(ExecuteArenaCueActionsAsync(actions, arenaLayers), projectors.ExecuteImmediateAsync(actions));
+        await Task.WhenAll(ExecuteArenaCueActionsAsync(actions, arenaLayers), projectors.ExecuteImmediateAsync(actions,
+            (a, demoLimit) => StatusText.Text = $"P{a.ProjectorSlot:000}: {UiText.Get(demoLimit.TextKey, settings.Language)}"));
         await TriggerAndScheduleTransportAsync(cue, fireTimestamp);
         StartGoAnimation(TransitionDuration(cue)); ScheduleDelayedTransitions(cue);
         projectors.ScheduleDelayed(cue.Id, actions, (a, n) =>

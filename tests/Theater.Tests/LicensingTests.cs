@@ -20,13 +20,13 @@ public sealed class LicensingTests : IDisposable
     private LicenseAccess Access(IReadOnlyDictionary<string, byte[]>? keys = null) =>
         new(device, storage, keys ?? LicenseFormat.IssuerKeys);
 
-    private static byte[] Licence(string product = LicenseFormat.Product, string key = "issuer") =>
+    private static byte[] Licence(string product = LicenseFormat.Product, string key = "issuer", int? bindingLength = 32) =>
         JsonSerializer.SerializeToUtf8Bytes(new
         {
             payload = JsonSerializer.SerializeToUtf8Bytes(new
             {
                 version = LicenseFormat.Version, product, entitlement = LicenseFormat.Entitlement,
-                bindingScheme = LicenseFormat.BindingScheme, binding = new byte[32],
+                bindingScheme = LicenseFormat.BindingScheme, binding = bindingLength is int length ? new byte[length] : null,
             }),
             key,
             signature = new byte[64],
@@ -45,8 +45,11 @@ public sealed class LicensingTests : IDisposable
         Refused(LicenseError.Malformed, () => LicenseFormat.Verify(Encoding.UTF8.GetBytes(text), LicenseFormat.IssuerKeys));
 
     [Fact]
-    public void VerifyRefusesForeignProductsBeforeLookingAtKeys() =>
+    public void VerifyRefusesForeignProductsAndBindingsBeforeLookingAtKeys()
+    {
         Refused(LicenseError.Unsupported, () => LicenseFormat.Verify(Licence(product: "Other"), LicenseFormat.IssuerKeys));
+        Refused(LicenseError.Unsupported, () => LicenseFormat.Verify(Licence(bindingLength: null), LicenseFormat.IssuerKeys));
+    }
 
     [Fact]
     public void VerifyWithTheShippedEmptyKeySetIsAConfigurationError()

@@ -54,9 +54,10 @@ public static class LicenseFormat
         if (envelope?.Payload is null || envelope.Key is null || envelope.Signature is null || payload is null)
             throw new LicenseException(LicenseError.Malformed);
 
-        // The binding scheme hashes with SHA-256, so any other length cannot be ours.
+        // The binding scheme hashes with SHA-256, so any other length cannot be ours; an explicit
+        // null in the file overrides the empty default and is refused the same way.
         if (payload.Version != Version || payload.Product != Product || payload.Entitlement != Entitlement ||
-            payload.BindingScheme != BindingScheme || payload.Binding.Length != 32)
+            payload.BindingScheme != BindingScheme || payload.Binding?.Length != 32)
             throw new LicenseException(LicenseError.Unsupported);
 
         if (keys.Count == 0) throw new LicenseException(LicenseError.Configuration);

@@ -189,8 +189,7 @@ public sealed class ArenaClient : IDisposable
                 return new TheaterCue
                 {
                     Number = $"{i + 1:000}",
-                    // Arena names columns "Column #" and shows the # as the column's number.
-                    Title = name.Replace("#", (i + 1).ToString(CultureInfo.InvariantCulture)),
+                    Title = ColumnTitle(name, i + 1),
                     ResolumeColumnName = name,
                     ColumnID = Text(column, "id") ?? "",
                     ColumnIndex = i + 1,
@@ -201,6 +200,9 @@ public sealed class ArenaClient : IDisposable
             }).ToList(),
         };
     }
+
+    // Arena names columns "Column #" and shows the # as the column's number.
+    public static string ColumnTitle(string name, int columnIndex) => name.Replace("#", columnIndex.ToString(CultureInfo.InvariantCulture));
 
     private static TheaterClip Clip(JsonElement clip, int layer, int column)
     {

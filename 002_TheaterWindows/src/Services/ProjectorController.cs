@@ -38,11 +38,16 @@ public sealed class ProjectorController : IDisposable
         return await ReportAsync(slot, (projector, token) => PjLinkClient.SetShutterAsync(projector, closed, token));
     }
 
-    /// <summary>All immediate shutter actions go out together; GO awaits them, so none may throw.</summary>
-    public Task ExecuteImmediateAsync(IEnumerable<CueAction> actions) => Task.WhenAll(actions
-        .Where(action => IsShutter(action) && action.EffectiveDelayTenths == 0)
-        .Select(action => ReportAsync(action.ProjectorSlot!.Value,
-            (projector, token) => PjLinkClient.SetShutterAsync(projector, Closes(action), token))));
+    /// <summary>All immediate shutter actions go out together; GO awaits them, so none may throw. A
+    /// slot the licence blocks changes no state: its refusal goes to blocked.</summary>
+    public Task ExecuteImmediateAsync(IEnumerable<CueAction> actions, Action<CueAction, DemoRestrictionException> blocked)
+    {
+        var immediate = actions.Where(action => IsShutter(action) && action.EffectiveDelayTenths == 0).ToList();
+        foreach (var action in immediate.Where(action => !CanUse(action.ProjectorSlot!.Value))) blocked(action, Blocked());
+        return Task.WhenAll(immediate.Where(action => CanUse(action.ProjectorSlot!.Value))
+            .Select(action => ReportAsync(action.ProjectorSlot!.Value,
+                (projector, token) => PjLinkClient.SetShutterAsync(projector, Closes(action), token))));
+    }
 
     /// <summary>Access is checked when an action fires, not when it is scheduled: the licence or the
     /// configuration may change during the delay.</summary>
@@ -95,13 +100,14 @@ public sealed class ProjectorController : IDisposable
 
     private static DemoRestrictionException Blocked() => new("demoProjectorBlocked");
 
-    /// <summary>Publishes the result, or Unknown with the reason, and lets a failure propagate.</summary>
+    /// <summary>Publishes the result, or Unknown with the reason, and lets a failure propagate. A demo
+    /// refusal is no device state, so it publishes nothing.</summary>
     private async Task<ProjectorSnapshot> SendAsync(int slot,
         Func<ProjectorConfiguration, CancellationToken, Task<ProjectorSnapshot>> send, CancellationToken token)
     {
+        if (!CanUse(slot)) throw Blocked();
         try
         {
-            if (!CanUse(slot)) throw Blocked();
             var snapshot = await send(Get(slot)!, token);
             StateChanged?.Invoke(slot, snapshot);
             return snapshot;
