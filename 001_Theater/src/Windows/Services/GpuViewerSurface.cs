@@ -29,6 +29,7 @@ internal sealed class GpuViewerSurface : IDisposable
     private readonly uint height;
     private readonly bool opaque;
     private ID3D11ShaderResourceView? rgbaSourceView;
+    private nint rgbaSourcePointer;
     private ID3D11RenderTargetView? rgbaTargetView;
     private ID3D11VertexShader? rgbaVertexShader;
     private ID3D11PixelShader? rgbaPixelShader;
@@ -247,16 +248,22 @@ internal sealed class GpuViewerSurface : IDisposable
 
     private void ConvertRgbaToBgra(ID3D11DeviceContext context, ID3D11Texture2D source)
     {
-        // The source view is built once from the first source texture and then reused, so every
-        // later call must pass that same texture object or the draw reads the old one.
-        if (rgbaSourceView is null)
+        // The target view and shaders are built once. The source view is rebuilt whenever another
+        // source texture arrives, such as a pooled decoder output, and the old view and the texture
+        // it holds are released.
+        if (rgbaSourceView is null || rgbaSourcePointer != source.NativePointer)
         {
-            var device = texture11.Device;
+            using var device = texture11.Device;
             var (vertexShaderBytes, pixelShaderBytes) = opaque ? OpaqueConversionShaders.Value : RgbaConversionShaders.Value;
-            rgbaSourceView = device.CreateShaderResourceView(source);
-            rgbaTargetView = device.CreateRenderTargetView(texture11);
-            rgbaVertexShader = device.CreateVertexShader(vertexShaderBytes);
-            rgbaPixelShader = device.CreatePixelShader(pixelShaderBytes);
+            rgbaSourceView?.Dispose();
+            // A typeless texture has no format to read through, so its view names the BGRA one.
+            rgbaSourceView = source.Description.Format == Format.B8G8R8A8_Typeless
+                ? device.CreateShaderResourceView(source, new ShaderResourceViewDescription(source, ShaderResourceViewDimension.Texture2D, Format.B8G8R8A8_UNorm))
+                : device.CreateShaderResourceView(source);
+            rgbaSourcePointer = source.NativePointer;
+            rgbaTargetView ??= device.CreateRenderTargetView(texture11);
+            rgbaVertexShader ??= device.CreateVertexShader(vertexShaderBytes);
+            rgbaPixelShader ??= device.CreatePixelShader(pixelShaderBytes);
         }
         context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
         context.VSSetShader(rgbaVertexShader);
@@ -490,7 +497,7 @@ internal sealed class GpuViewerSurface : IDisposable
     private void EnsureUyvyResources()
     {
         if (uyvySourceTexture is not null) return;
-        var device = texture11.Device;
+        using var device = texture11.Device;
         // Each UYVY texel packs two pixels, so the packed texture is half as wide, rounded up.
         // Example: width 1921 gives 961 texels.
         var sourceWidth = (width + 1) / 2;
