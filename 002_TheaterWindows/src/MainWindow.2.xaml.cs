@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         bool open = snapshot.Shutter == Theater.Windows.Models.ProjectorShutterState.Open;
         // A device issue message replaces the Open or Closed text. Any state other than Open or
         // Closed shows as unknown, with a "?" icon and a grey background.
-        item.Status = snapshot.DeviceIssue ?? (open ? "Open" : "Closed");
+        item.Status = snapshot.DeviceIssue ?? (open ? "Open" : snapshot.Shutter == Theater.Windows.Models.ProjectorShutterState.Closed ? "Closed" : "Unknown");
         item.Icon = open ? "◉" : snapshot.Shutter == Theater.Windows.Models.ProjectorShutterState.Closed ? "⊘" : "?";
         item.Background = new SolidColorBrush(open ? Color.FromRgb(33, 145, 76) : snapshot.Shutter == Theater.Windows.Models.ProjectorShutterState.Closed ? Color.FromRgb(181, 49, 49) : Color.FromRgb(70, 76, 82));
     }
@@ -185,8 +185,12 @@ public partial class MainWindow : Window
             FileName = $"Score — {MakeSafeFileName(project.Title)}.txt"
         };
         if (dialog.ShowDialog(this) != true) return;
-        File.WriteAllText(dialog.FileName, ScoreService.Export(project));
-        StatusText.Text = "Score exported";
+        try
+        {
+            File.WriteAllText(dialog.FileName, ScoreService.Export(project));
+            StatusText.Text = "Score exported";
+        }
+        catch (Exception exception) { ShowError("Could not export score", exception); }
     }
     private async Task RunBusyAsync(Func<Task> operation, string errorTitle = "Operation failed")
     {

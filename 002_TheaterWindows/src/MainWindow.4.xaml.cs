@@ -29,42 +29,50 @@ public partial class MainWindow
 private async void GoCue(string source)
     {
         if (project.Cues.Count == 0 || busy) return;
-        var cue = project.Cues[CoerceIndex(project.Cues.FindIndex(item => item.Id == project.PlayheadCueID))];
-        ConfigureArenaFromSettings();
-        var statusText = ArenaStateText;
-        statusText.Text = await arena.TestConnectionAsync();
-        // The timestamp is taken after the connection test, so scheduled transport is measured
-        // from the actual fire.
-        long fireTimestamp = Stopwatch.GetTimestamp();
-        FiringCUE.Text = $"{cue.Number} {cue.Title}";
-        var actions = cue.Actions ?? [];
-        var arenaLayers = project?.Layers ?? new List<TheaterLayer>();
-        // Media-server actions and immediate projector actions run at the same time, and both
-        // finish before transport starts.
-        await Task.WhenAll(ExecuteArenaCueActionsAsync(actions, arenaLayers), projectors.ExecuteImmediateAsync(actions,
-            (a, demoLimit) => StatusText.Text = $"P{a.ProjectorSlot:000}: {UiText.Get(demoLimit.TextKey, settings.Language)}"));
-        await TriggerAndScheduleTransportAsync(cue, fireTimestamp);
-        StartGoAnimation(TransitionDuration(cue)); ScheduleDelayedTransitions(cue);
-        projectors.ScheduleDelayed(cue.Id, actions, (a, n) =>
+        // GO, JUMP, BACK and the projector buttons are dropped while the connection test and the
+        // cue's actions are awaited, so a second press cannot fire the same cue again.
+        busy = true;
+        try
         {
-            // A positive remaining time shows a countdown; zero or less means the action is due,
-            // so its entry is dropped.
-            if (n > 0) { projectorActionRemaining[a.Id] = n; StatusText.Text = $"Projector {a.ProjectorSlot:000}: {CueRowViewModel.FormatTenths(n)}"; }
-            else projectorActionRemaining.Remove(a.Id);
-            RefreshRuntimeDisplays();
-        }, (a, ex) =>
-        {
-            // The pending entry is cleared on failure too, so no stale countdown remains.
-            projectorActionRemaining.Remove(a.Id);
-            if (ex is DemoRestrictionException demoLimit)
-                StatusText.Text = $"P{a.ProjectorSlot:000}: {UiText.Get(demoLimit.TextKey, settings.Language)}";
-            else
-                ShowError($"Delayed projector {a.ProjectorSlot:000}", ex);
-        });
-        // The playhead moves only after everything has been scheduled, so the next GO targets the
-        // cue after this one.
-        StartCountdown(cue); project.LastFiredCueID = cue.Id; RefreshClipPlaybackPanels(); MovePlayheadAfter(cue.Id); dirty = true;
-        StatusText.Text = $"{source} {cue.Number} — {cue.Title}"; RefreshRows();
+            var cue = project.Cues[CoerceIndex(project.Cues.FindIndex(item => item.Id == project.PlayheadCueID))];
+            ConfigureArenaFromSettings();
+            var statusText = ArenaStateText;
+            statusText.Text = await arena.TestConnectionAsync();
+            // The timestamp is taken after the connection test, so scheduled transport is measured
+            // from the actual fire.
+            long fireTimestamp = Stopwatch.GetTimestamp();
+            FiringCUE.Text = $"{cue.Number} {cue.Title}";
+            var actions = cue.Actions ?? [];
+            var arenaLayers = project?.Layers ?? new List<TheaterLayer>();
+            // Media-server actions and immediate projector actions run at the same time, and both
+            // finish before transport starts.
+            await Task.WhenAll(ExecuteArenaCueActionsAsync(actions, arenaLayers), projectors.ExecuteImmediateAsync(actions,
+                (a, demoLimit) => StatusText.Text = $"P{a.ProjectorSlot:000}: {UiText.Get(demoLimit.TextKey, settings.Language)}"));
+            await TriggerAndScheduleTransportAsync(cue, fireTimestamp);
+            StartGoAnimation(TransitionDuration(cue)); ScheduleDelayedTransitions(cue);
+            projectors.ScheduleDelayed(cue.Id, actions, (a, n) =>
+            {
+                // A positive remaining time shows a countdown; zero or less means the action is due,
+                // so its entry is dropped.
+                if (n > 0) { projectorActionRemaining[a.Id] = n; StatusText.Text = $"Projector {a.ProjectorSlot:000}: {CueRowViewModel.FormatTenths(n)}"; }
+                else projectorActionRemaining.Remove(a.Id);
+                RefreshRuntimeDisplays();
+            }, (a, ex) =>
+            {
+                // The pending entry is cleared on failure too, so no stale countdown remains.
+                projectorActionRemaining.Remove(a.Id);
+                if (ex is DemoRestrictionException demoLimit)
+                    StatusText.Text = $"P{a.ProjectorSlot:000}: {UiText.Get(demoLimit.TextKey, settings.Language)}";
+                else
+                    ShowError($"Delayed projector {a.ProjectorSlot:000}", ex);
+            });
+            // The playhead moves only after everything has been scheduled, so the next GO targets the
+            // cue after this one.
+            StartCountdown(cue); project.LastFiredCueID = cue.Id; RefreshClipPlaybackPanels(); MovePlayheadAfter(cue.Id); dirty = true;
+            StatusText.Text = $"{source} {cue.Number} — {cue.Title}"; RefreshRows();
+        }
+        // RefreshLicense restores the transport buttons in case it ran, and disabled them, meanwhile.
+        finally { busy = false; RefreshLicense(); }
     }
 
     private async void MainWindow_ContentRendered(object? sender, EventArgs e)

@@ -63,7 +63,7 @@ public partial class ProjectorSettingsWindow : Window
         {
             ((Button)sender).Content = "Testing…";
             var state = await _projectors.TestCandidateAsync(_editable, slot);
-            ((Button)sender).Content = state.Shutter == ProjectorShutterState.Open ? "Open" : "Closed";
+            ((Button)sender).Content = state.Shutter == ProjectorShutterState.Open ? "Open" : state.Shutter == ProjectorShutterState.Closed ? "Closed" : "Unknown";
         }
         catch (DemoRestrictionException ex)
         {
