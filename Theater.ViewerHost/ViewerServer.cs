@@ -10,7 +10,7 @@ namespace Theater.ViewerHost;
 /// <summary>HTTP listener lifecycle, routing, and admission limits.</summary>
 public sealed class ViewerServer : IAsyncDisposable
 {
-    public ViewerServer(IDisplayFrames frames, Action<string> log, int port = 9090, IPAddress? bindAddress = null)
+    public ViewerServer(IDisplayFrames frames, Action<string> log, int port = ViewerProtocol.Port, IPAddress? bindAddress = null)
     {
         this.frames = frames;
         this.log = log;
@@ -102,8 +102,8 @@ public sealed class ViewerServer : IAsyncDisposable
                         if (parts[1] == "/viewer/v1/displays")
                         {
                             var listing = new DisplayListing(
-                                "Theater.Windows.ViewerHost",
-                                1,
+                                ViewerProtocol.Name,
+                                ViewerProtocol.Version,
                                 Environment.MachineName,
                                 frames.List()
                             );
@@ -120,7 +120,7 @@ public sealed class ViewerServer : IAsyncDisposable
                                 await SendAsync(stream, 404, "text/plain", [], token); return;
                             }
                             var frame = await frames.CaptureAsync(id, token);
-                            if (frame is null || frame.Jpeg.Length > 2097152)
+                            if (frame is null || frame.Jpeg.Length > ViewerProtocol.MaximumJpegBytes)
                             {
                                 await SendAsync(stream, 503, "text/plain", [], token); return;
                             }

@@ -26,7 +26,7 @@ public sealed class ProjectorButtonViewModel
 
 public partial class MainWindow
 {
-private async void GoCue(string source)
+    private async void GoCue(string source)
     {
         if (project.Cues.Count == 0 || busy) return;
         // GO, JUMP, BACK and the projector buttons are dropped while the connection test and the
@@ -36,12 +36,11 @@ private async void GoCue(string source)
         {
             var cue = project.Cues[CoerceIndex(project.Cues.FindIndex(item => item.Id == project.PlayheadCueID))];
             ConfigureArenaFromSettings();
-            var statusText = ArenaStateText;
-            statusText.Text = await arena.TestConnectionAsync();
+            ArenaStateText.Text = await arena.TestConnectionAsync();
             // The timestamp is taken after the connection test, so scheduled transport is measured
             // from the actual fire.
             long fireTimestamp = Stopwatch.GetTimestamp();
-            FiringCUE.Text = $"{cue.Number} {cue.Title}";
+            FiringCueText.Text = $"{cue.Number} {cue.Title}";
             var actions = cue.Actions ?? [];
             var arenaLayers = project?.Layers ?? new List<TheaterLayer>();
             // Media-server actions and immediate projector actions run at the same time, and both
@@ -134,8 +133,8 @@ private async void GoCue(string source)
                             int advancedFrames = previousSequence > 0 && targetFrame.Sequence > previousSequence
                                 ? checked((int)Math.Min(targetFrame.Sequence - previousSequence, 240))
                                 : 1;
-                            if (displayFrameRates.TryGetValue(index, out var compositeRate))
-                                compositeRate.Record(advancedFrames);
+                            if (displayFrameRates.TryGetValue(index, out var frameCounter))
+                                frameCounter.Record(advancedFrames);
                         }
                         displayedFrameSequences[index] = targetFrame.Sequence;
                     }

@@ -13,15 +13,15 @@ namespace Theater.Windows;
 
 public partial class MainWindow : Window
 {
-    private void ApplyProjectorSnapshot(ProjectorButtonViewModel item, Theater.Windows.Models.ProjectorSnapshot snapshot)
+    private void ApplyProjectorSnapshot(ProjectorButtonViewModel item, ProjectorSnapshot snapshot)
     {
         projectorStates[item.Slot] = snapshot.Shutter;
-        bool open = snapshot.Shutter == Theater.Windows.Models.ProjectorShutterState.Open;
+        bool open = snapshot.Shutter == ProjectorShutterState.Open;
         // A device issue message replaces the Open or Closed text. Any state other than Open or
         // Closed shows as unknown, with a "?" icon and a grey background.
-        item.Status = snapshot.DeviceIssue ?? (open ? "Open" : snapshot.Shutter == Theater.Windows.Models.ProjectorShutterState.Closed ? "Closed" : "Unknown");
-        item.Icon = open ? "◉" : snapshot.Shutter == Theater.Windows.Models.ProjectorShutterState.Closed ? "⊘" : "?";
-        item.Background = new SolidColorBrush(open ? Color.FromRgb(33, 145, 76) : snapshot.Shutter == Theater.Windows.Models.ProjectorShutterState.Closed ? Color.FromRgb(181, 49, 49) : Color.FromRgb(70, 76, 82));
+        item.Status = snapshot.DeviceIssue ?? (open ? "Open" : snapshot.Shutter == ProjectorShutterState.Closed ? "Closed" : "Unknown");
+        item.Icon = open ? "◉" : snapshot.Shutter == ProjectorShutterState.Closed ? "⊘" : "?";
+        item.Background = new SolidColorBrush(open ? Color.FromRgb(33, 145, 76) : snapshot.Shutter == ProjectorShutterState.Closed ? Color.FromRgb(181, 49, 49) : Color.FromRgb(70, 76, 82));
     }
     private void Midi_Click(object sender, RoutedEventArgs e)
     {
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        bool textEntry = Keyboard.FocusedElement is System.Windows.Controls.TextBox or System.Windows.Controls.PasswordBox;
+        bool textEntry = Keyboard.FocusedElement is TextBox or PasswordBox;
         var pressedModifier = KeyboardShortcutBinding.ModifierForKey(KeyboardShortcutBinding.NormalizeKey(e));
         // A bare modifier press is only remembered here; the shortcut fires on key-up in
         // Window_PreviewKeyUp, so a modifier held as part of a combination (for example Ctrl+S)
@@ -349,7 +349,7 @@ public partial class MainWindow : Window
     {
         pendingModifierShortcut = null;
         if (e.OriginalSource is not DependencyObject source) return;
-        if (FindParent<System.Windows.Controls.TextBox>(source) == null && Keyboard.FocusedElement is System.Windows.Controls.TextBox)
+        if (FindParent<TextBox>(source) == null && Keyboard.FocusedElement is TextBox)
         {
             Keyboard.ClearFocus();
             Focus();

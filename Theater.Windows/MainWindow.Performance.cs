@@ -1,18 +1,4 @@
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Shapes;
-using Microsoft.Win32;
-using Theater.Windows.Licensing;
-using Theater.Windows.Models;
-using Theater.Windows.Services;
-using Theater.Windows.ViewModels;
-using SystemPaths = System.IO.Path;
 
 namespace Theater.Windows;
 

@@ -54,29 +54,29 @@ public partial class ProjectorSettingsWindow : Window
     private async void TestProjector_Click(object sender, RoutedEventArgs e)
     {
         // The Tag carries the slot number bound in the template; any other sender is ignored.
-        if (sender is not Button { Tag: int slot }) return;
+        if (sender is not Button { Tag: int slot } button) return;
         // Cell then row commit pushes any pending text into the copies before they are tested or
         // saved.
         ProjectorGrid.CommitEdit(DataGridEditingUnit.Cell, exitEditingMode: true);
         ProjectorGrid.CommitEdit(DataGridEditingUnit.Row, exitEditingMode: true);
         try
         {
-            ((Button)sender).Content = "Testing…";
+            button.Content = "Testing…";
             var state = await _projectors.TestCandidateAsync(_editable, slot);
-            ((Button)sender).Content = state.Shutter == ProjectorShutterState.Open ? "Open" : state.Shutter == ProjectorShutterState.Closed ? "Closed" : "Unknown";
+            button.Content = state.Shutter == ProjectorShutterState.Open ? "Open" : state.Shutter == ProjectorShutterState.Closed ? "Closed" : "Unknown";
         }
         catch (DemoRestrictionException ex)
         {
-            ((Button)sender).Content = "🔒";
+            button.Content = "🔒";
             RestrictionText.Text = UiText.Get(ex.TextKey, _settings.Language);
         }
         catch (UnauthorizedAccessException)
         {
-            ((Button)sender).Content = "Auth error";
+            button.Content = "Auth error";
         }
         catch
         {
-            ((Button)sender).Content = "Offline";
+            button.Content = "Offline";
         }
     }
 

@@ -32,7 +32,7 @@ public sealed class TheaterProject
 
     public Guid? PlayheadCueID { get; set; }
 
-    /// <summary>Последний сработавший Кью.</summary>
+    /// <summary>The cue that fired last.</summary>
     public Guid? LastFiredCueID { get; set; }
 
     public List<string> MonitorIDs { get; set; } = new();

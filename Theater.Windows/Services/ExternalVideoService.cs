@@ -116,7 +116,7 @@ public sealed class ExternalVideoService : IDisposable
         {
             switch (source.Kind)
             {
-                case "windowsDisplay":
+                case ViewerProtocol.SourceKind:
                     var host = new WindowsDisplayReceiver(source, ViewerProtocol.MaximumFramesPerSecond);
                     host.Start();
                     return host;

@@ -2,7 +2,7 @@ using Theater.Windows.Models;
 
 namespace Theater.Windows.Services;
 
-/// <summary>Discovered non-local video sources exposed to the browser control plane.</summary>
+/// <summary>Discovered non-local video sources offered to the viewer panes.</summary>
 public sealed class ExternalVideoSource
 {
     public string Kind { get; init; } = "ndi";

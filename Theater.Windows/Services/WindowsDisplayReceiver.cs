@@ -8,7 +8,7 @@ using Theater.ViewerTransport;
 
 namespace Theater.Windows.Services;
 
-/// <summary>Poll последних Preview-кадров Windows Viewer Host.</summary>
+/// <summary>Polls the latest preview frames of a Windows Viewer Host display.</summary>
 internal sealed class WindowsDisplayReceiver : IDisposable
 {
     private readonly Uri address;
@@ -28,9 +28,9 @@ internal sealed class WindowsDisplayReceiver : IDisposable
     public WindowsDisplayReceiver(ViewerSourceReference source, int requestedFps)
     {
         var host = new Uri(source.Address ?? throw new ArgumentException("Viewer host address missing"));
-        if (host.Scheme != "http" || host.Port != 9090) throw new ArgumentException("Invalid Windows Viewer host address");
+        if (host.Scheme != "http" || host.Port != ViewerProtocol.Port) throw new ArgumentException("Invalid Windows Viewer host address");
         address = ViewerProtocol.FrameAddress(host, source.Identifier);
-        fps = requestedFps == 0 ? 25 : Math.Clamp(requestedFps, 1, 25);
+        fps = requestedFps == 0 ? ViewerProtocol.MaximumFramesPerSecond : Math.Clamp(requestedFps, 1, ViewerProtocol.MaximumFramesPerSecond);
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ internal sealed class WindowsDisplayReceiver : IDisposable
         if (listing is null || !ViewerProtocol.IsCompatible(listing)) throw new InvalidDataException("Incompatible Windows Viewer host");
         return listing.Displays.Select(display => new ExternalVideoSource
         {
-            Kind = "windowsDisplay",
+            Kind = ViewerProtocol.SourceKind,
             Identifier = display.Id,
             Name = listing.MachineName + " · " + display.Name,
             Address = host.AbsoluteUri
@@ -93,7 +93,7 @@ internal sealed class WindowsDisplayReceiver : IDisposable
                     // length yields null, which passes this check, so the streaming loop enforces
                     // the limit instead.
                     if (response.Content.Headers.ContentType?.MediaType != "image/jpeg"
-                        || response.Content.Headers.ContentLength > 2097152)
+                        || response.Content.Headers.ContentLength > ViewerProtocol.MaximumJpegBytes)
                         throw new InvalidDataException("Invalid Viewer Host source frame");
                     await using var input = await response.Content.ReadAsStreamAsync(receiveToken);
                     using var bytes = new MemoryStream();
@@ -103,13 +103,12 @@ internal sealed class WindowsDisplayReceiver : IDisposable
                     {
                         // Stops as soon as the accumulated body would exceed 2 MiB, whatever
                         // length the server declared.
-                        if (bytes.Length + read > 2097152)
+                        if (bytes.Length + read > ViewerProtocol.MaximumJpegBytes)
                             throw new InvalidDataException("Viewer Host source frame is too large");
                         bytes.Write(buffer, 0, read);
                     }
-                    var sequenceValues = response.Headers.TryGetValues("X-Theater-Frame", out var sequences)
-                        ? sequences : null;
-                    var sequence = sequenceValues?.FirstOrDefault();
+                    var sequence = response.Headers.TryGetValues("X-Theater-Frame", out var sequences)
+                        ? sequences.FirstOrDefault() : null;
                     if (string.IsNullOrEmpty(sequence))
                         throw new InvalidDataException("Frame sequence missing");
                     // The host may return the same frame again; an unchanged sequence skips
