@@ -41,11 +41,11 @@ public partial class MainWindow : Window
         // 8 get buttons.
         Dispatcher.BeginInvoke(new Action(async () =>
         {
-            if (target == "go") await GoAsync();
-            else if (target == "back") await BackAsync();
-            else if (target == "jump") await JumpAsync();
-            else if (target == "cue.up") MoveCueSelection(-1);
-            else if (target == "cue.down") MoveCueSelection(1);
+            if (target == MidiTargetIds.Go) await GoAsync();
+            else if (target == MidiTargetIds.Back) await BackAsync();
+            else if (target == MidiTargetIds.Jump) await JumpAsync();
+            else if (target == MidiTargetIds.CueUp) MoveCueSelection(-1);
+            else if (target == MidiTargetIds.CueDown) MoveCueSelection(1);
             else if (target.StartsWith("projector.", StringComparison.Ordinal) && int.TryParse(target["projector.".Length..], out var slot) && slot is >= 1 and <= 10)
                 await ToggleProjectorAsync(slot);
         }));

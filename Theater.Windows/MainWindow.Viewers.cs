@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using Theater.Windows.Models;
 using Theater.Windows.Services;
 using Theater.Windows.ViewModels;
+using Theater.ViewerTransport;
 
 namespace Theater.Windows;
 
@@ -54,7 +55,7 @@ public partial class MainWindow
                 model.Status = display is null ? "Display unavailable" : "Display capture starting…";
                 displayFrameRates[index] = new FrameRateCounter(1.25, 1.5, null);
             }
-            else if (source is { Kind: "windowsDisplay" or "ndi" })
+            else if (source is { Kind: ViewerProtocol.SourceKind or "ndi" })
             {
                 external[index] = source.Reference();
                 model.SourceKind = source.Kind;

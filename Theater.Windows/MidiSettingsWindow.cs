@@ -125,11 +125,11 @@ public sealed class MidiSettingsWindow : Window
         _lastMessage.Text = _midi.LastMessage;
         _rows.Children.Clear();
 
-        AddRow("go", "GO", true);
-        AddRow("back", "BACK", true);
-        AddRow("jump", "JUMP", true);
-        AddRow("cue.up", "Select Cue Above", true);
-        AddRow("cue.down", "Select Cue Below", true);
+        AddRow(MidiTargetIds.Go, "GO", true);
+        AddRow(MidiTargetIds.Back, "BACK", true);
+        AddRow(MidiTargetIds.Jump, "JUMP", true);
+        AddRow(MidiTargetIds.CueUp, "Select Cue Above", true);
+        AddRow(MidiTargetIds.CueDown, "Select Cue Below", true);
         // Slots are one-based, and the label pads them to two digits, e.g. slot 3 shows as
         // "Projector 03".
         for (var slot = 1; slot <= 10; slot++)

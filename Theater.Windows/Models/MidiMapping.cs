@@ -36,7 +36,7 @@ public sealed class MidiMapping
     public int Number { get; set; }
 
     [JsonIgnore]
-    public string Label => Kind == "controlChange"
+    public string Label => Kind == MidiMessageKinds.ControlChange
         ? $"CC {Number} · Ch {Channel} · {DeviceName}"
         : $"Note {NoteName(Number)} ({Number}) · Ch {Channel} · {DeviceName}";
 

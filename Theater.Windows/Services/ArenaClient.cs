@@ -193,7 +193,7 @@ public sealed class ArenaClient : IDisposable
                     ResolumeColumnName = name,
                     ColumnID = Text(column, "id") ?? "",
                     ColumnIndex = i + 1,
-                    Clips = layers.Select((layer, l) => (Clip: Items(layer, "clips").ElementAtOrDefault(i), Layer: l + 1))
+                    Clips = layers.Select((layer, layerIndex) => (Clip: Items(layer, "clips").ElementAtOrDefault(i), Layer: layerIndex + 1))
                         .Where(slot => slot.Clip.ValueKind == JsonValueKind.Object && Text(slot.Clip, "connected", "value") != "Empty")
                         .Select(slot => Clip(slot.Clip, slot.Layer, i + 1)).ToList(),
                 };

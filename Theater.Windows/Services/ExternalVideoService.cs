@@ -136,10 +136,10 @@ public sealed class ExternalVideoService : IDisposable
     private void Stop(List<object> stopping, TimeSpan budget)
     {
         foreach (var receiver in stopping) RequestStop(receiver);
-        var elapsed = Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         foreach (var receiver in stopping)
         {
-            if (receiver is NdiReceiver ndi && !ndi.Stop(budget > elapsed.Elapsed ? budget - elapsed.Elapsed : TimeSpan.Zero))
+            if (receiver is NdiReceiver ndi && !ndi.Stop(budget > clock.Elapsed ? budget - clock.Elapsed : TimeSpan.Zero))
                 ShutdownIncomplete = true;
             else if (receiver is WindowsDisplayReceiver host)
                 try { host.Dispose(); } catch (Exception failure) { DiagnosticLog.Write("Viewer Host receiver stop failed", failure); }

@@ -8,7 +8,7 @@ using Vortice.Direct3D11;
 using Vortice.Direct3D9;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using D3D9 = Vortice.Direct3D9.Format;
+using D3D9Format = Vortice.Direct3D9.Format;
 using Format = Vortice.DXGI.Format;
 
 namespace Theater.Windows.Services;
@@ -131,7 +131,7 @@ internal sealed class GpuViewerSurface : IDisposable
                 adapterLuid = (long)adapter.Description.Luid;
             }
 
-            direct3D9 = Vortice.Direct3D9.D3D9.Direct3DCreate9Ex();
+            direct3D9 = D3D9.Direct3DCreate9Ex();
             // The D3D9 device has to sit on the same adapter as the D3D11 device, or the shared
             // handle cannot be opened.
             var adapter9Index = FindAdapter(direct3D9, adapterLuid);
@@ -146,7 +146,7 @@ internal sealed class GpuViewerSurface : IDisposable
                 BackBufferWidth = 1,
                 BackBufferHeight = 1,
                 BackBufferCount = 1,
-                BackBufferFormat = D3D9.Unknown,
+                BackBufferFormat = D3D9Format.Unknown,
                 PresentationInterval = PresentInterval.Immediate,
             };
             device9 = direct3D9.CreateDeviceEx(
@@ -157,7 +157,7 @@ internal sealed class GpuViewerSurface : IDisposable
                 parameters);
             // Passing the non-zero shared handle makes D3D9 open the existing D3D11 texture;
             // A8R8G8B8 is the D3D9 match for B8G8R8A8_UNorm.
-            texture9 = device9.CreateTexture(width, height, 1, Vortice.Direct3D9.Usage.RenderTarget, D3D9.A8R8G8B8, Pool.Default, ref sharedHandle);
+            texture9 = device9.CreateTexture(width, height, 1, Vortice.Direct3D9.Usage.RenderTarget, D3D9Format.A8R8G8B8, Pool.Default, ref sharedHandle);
             surface9 = texture9.GetSurfaceLevel(0);
             return new GpuViewerSurface(texture11, direct3D9, device9, texture9, surface9, width, height, opaque);
         }

@@ -56,7 +56,7 @@ public sealed class KeyboardShortcutBinding
         InputKey.Escape => "Esc",
         InputKey.Prior => "PageUp",
         InputKey.Next => "PageDown",
-        >= InputKey.D0 and <= InputKey.D9 => ((int)(key - InputKey.D0)).ToString(),
+        >= InputKey.D0 and <= InputKey.D9 => (key - InputKey.D0).ToString(),
         _ => key.ToString()
     };
 }

@@ -46,7 +46,7 @@ internal sealed class NdiReceiver
     private volatile bool stopping;
     private volatile string status;
     private ViewerFrame? frame;
-    private long lastFrame;
+    private long lastFrameTimestamp;
 
     public NdiReceiver(ViewerSourceReference source)
     {
@@ -59,7 +59,7 @@ internal sealed class NdiReceiver
     public double FrameRate => rate.FramesPerSecond;
 
     public string Status =>
-        frame is not null && Stopwatch.GetElapsedTime(Interlocked.Read(ref lastFrame)) > TimeSpan.FromSeconds(2)
+        frame is not null && Stopwatch.GetElapsedTime(Interlocked.Read(ref lastFrameTimestamp)) > TimeSpan.FromSeconds(2)
             ? $"NDI · waiting for {name}"
             : status;
 
@@ -123,7 +123,7 @@ internal sealed class NdiReceiver
                 try
                 {
                     rate.Record();
-                    Interlocked.Exchange(ref lastFrame, Stopwatch.GetTimestamp());
+                    Interlocked.Exchange(ref lastFrameTimestamp, Stopwatch.GetTimestamp());
                     if (Stopwatch.GetTimestamp() - lastShown < ShowInterval) continue;
                     lastShown = Stopwatch.GetTimestamp();
                     Show(video);

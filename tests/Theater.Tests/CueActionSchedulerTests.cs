@@ -15,11 +15,10 @@ public sealed class CueActionSchedulerTests
     public async Task CountsDownInTenthsThenExecutes()
     {
         using var scheduler = new CueActionScheduler();
-        var action = Delayed(3);
         var progress = new ConcurrentQueue<int>();
         var executed = new TaskCompletionSource<long>(TaskCreationOptions.RunContinuationsAsynchronously);
         var started = Stopwatch.GetTimestamp();
-        scheduler.Schedule(Guid.NewGuid(), [action], (_, _) => { executed.SetResult(Stopwatch.GetTimestamp()); return Task.CompletedTask; },
+        scheduler.Schedule(Guid.NewGuid(), [Delayed(3)], (_, _) => { executed.SetResult(Stopwatch.GetTimestamp()); return Task.CompletedTask; },
             (_, left) => progress.Enqueue(left), (_, ex) => executed.SetException(ex));
 
         var at = await executed.Task.WaitAsync(TimeSpan.FromSeconds(5));

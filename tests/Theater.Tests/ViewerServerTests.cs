@@ -94,10 +94,10 @@ public sealed class ViewerServerTests : IAsyncLifetime
     {
         RemoteDisplay[] displays = [new("a", "A", 1, 1)];
 
-        Assert.True(ViewerProtocol.IsCompatible(new DisplayListing(ViewerProtocol.Name, 1, "pc", displays)));
-        Assert.False(ViewerProtocol.IsCompatible(new DisplayListing("Other", 1, "pc", displays)));
-        Assert.False(ViewerProtocol.IsCompatible(new DisplayListing(ViewerProtocol.Name, 2, "pc", displays)));
-        Assert.False(ViewerProtocol.IsCompatible(new DisplayListing(ViewerProtocol.Name, 1, "pc", [new(" ", "A", 1, 1)])));
+        Assert.True(ViewerProtocol.IsCompatible(new DisplayListing(ViewerProtocol.Name, ViewerProtocol.Version, "pc", displays)));
+        Assert.False(ViewerProtocol.IsCompatible(new DisplayListing("Other", ViewerProtocol.Version, "pc", displays)));
+        Assert.False(ViewerProtocol.IsCompatible(new DisplayListing(ViewerProtocol.Name, ViewerProtocol.Version + 1, "pc", displays)));
+        Assert.False(ViewerProtocol.IsCompatible(new DisplayListing(ViewerProtocol.Name, ViewerProtocol.Version, "pc", [new(" ", "A", 1, 1)])));
     }
 
     private sealed class Frames : IDisplayFrames
